@@ -31,6 +31,8 @@ class TrayApp : Form
 
     private TrayApp()
     {
+        // Mono maps the form even though OnLoad hides it; starting minimized keeps it unmapped.
+        WindowState = FormWindowState.Minimized;
         tray = new NotifyIcon();
         tray.Icon = CreateIcon();
         tray.Text = "企微表格监控";
@@ -144,8 +146,11 @@ class TrayApp : Form
 
     private static void ProcessStart(string url)
     {
-        ProcessStartInfo psi = new ProcessStartInfo(url);
-        // Shell execute opens the URL in the default browser.
+        // Shell execute opens the URL in the default browser; Mono on Linux hands a URL to no
+        // browser, so there xdg-open is given it.
+        ProcessStartInfo psi = Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", url)
+            : new ProcessStartInfo(url);
         psi.UseShellExecute = true;
         Process.Start(psi);
     }

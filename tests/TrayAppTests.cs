@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
@@ -102,6 +103,23 @@ public class TrayAppTests
         {
             Call(app, "RequestExit");
             Assert.False(Tray(app).Visible);
+        }
+    }
+
+    [Fact]
+    public void OpenPageHandsTheServiceUrlToTheBrowser()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(dir);
+        string browser = Path.Combine(dir, "browser"), opened = Path.Combine(dir, "opened");
+        File.WriteAllText(browser, "#!/bin/sh\necho \"$@\" > " + opened + ".tmp; mv " + opened + ".tmp " + opened + "\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + browser).WaitForExit();
+        Environment.SetEnvironmentVariable("BROWSER", browser);
+        using (Form app = Create())
+        {
+            Call(app, "OpenPage");
+            for (int i = 0; i < 50 && !File.Exists(opened); i++) Thread.Sleep(100);
+            Assert.Contains("http://localhost:3210", File.ReadAllText(opened));
         }
     }
 }
