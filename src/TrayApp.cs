@@ -31,7 +31,8 @@ class TrayApp : Form
 
     private TrayApp()
     {
-        // Mono maps the form even though OnLoad hides it; starting minimized keeps it unmapped.
+        // Under Mono, ShowInTaskbar in OnLoad leaves the form's first window mapped; starting
+        // minimized keeps it unmapped.
         WindowState = FormWindowState.Minimized;
         tray = new NotifyIcon();
         tray.Icon = CreateIcon();
@@ -184,8 +185,8 @@ class TrayApp : Form
 
     protected override void OnLoad(EventArgs e)
     {
-        // Application.Run would otherwise show the form, so it is hidden here.
-        Visible = false;
+        // Application.Run shows the form after OnLoad returns, so it is hidden only once that is done.
+        BeginInvoke(new MethodInvoker(Hide));
         ShowInTaskbar = false;
         base.OnLoad(e);
     }

@@ -57,6 +57,18 @@ public class TrayAppTests
     }
 
     [Fact]
+    public void StartShowsTheIconAndKeepsTheFormHidden()
+    {
+        using (Form app = Create())
+        {
+            app.Show(); // as Application.Run does
+            for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.True(Tray(app).Visible);
+            Assert.False(app.Visible);
+        }
+    }
+
+    [Fact]
     public void StatusShowsRunningAndTotalTasksOrNone()
     {
         using (Service service = new Service())
